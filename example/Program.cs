@@ -30,8 +30,8 @@ Renderer Led(string name) => station.GetComponentsInChildren<Renderer>(true).Sin
 Color LedColor(string name) { var block = new MaterialPropertyBlock(); Led(name).GetPropertyBlock(block); return block.GetColor("_BaseColor"); }
 Console.WriteLine("station at " + station.transform.position + " facing " + (station.transform.rotation * Vector3.forward));
 Console.WriteLine("tray at " + station.transform.Find("Tray").localPosition + ", power LED " + LedColor("PowerLED_Mesh") + ", read LED " + LedColor("ReadLED_Mesh"));
-bool VanillaShown() => objective.StoreRoom.GetComponentsInChildren<Transform>(true).Where(t => t.name.StartsWith("Shelf") || t.name.StartsWith("UpgradePedestal")).All(t => t.gameObject.activeInHierarchy);
-Console.WriteLine("vanilla shelves shown: " + VanillaShown() + ", voiceline played: " + (objective.Voicelines > 0));
+Console.WriteLine("vanilla shelves shown: " + objective.StoreRoom.ShelvesShown + ", upgrades shown: " + objective.StoreRoom.UpgradesShown + ", voiceline played: " + (objective.Voicelines > 0)
+    + ", waypoint ping: " + Highlighter.Instance.Pings.ContainsKey(objective.StoreRoom.transform));
 
 var interact = PlayerInput.Controls.Player.Interact;
 Highlighter.Instance.SelectedTarget = station; Highlighter.Instance.IsSelectedTargetInInteractRange = true;
@@ -66,4 +66,4 @@ Console.WriteLine();
 Console.WriteLine("== Unload");
 Chainloader.Unload();
 Console.WriteLine("stations left: " + UnityEngine.Object.FindObjectsByType<FloppyStation>(FindObjectsInactive.Include).Length
-    + ", vanilla shelves shown: " + VanillaShown());
+    + ", vanilla shelves shown: " + objective.StoreRoom.ShelvesShown + ", waypoint ping: " + Highlighter.Instance.Pings.ContainsKey(objective.StoreRoom.transform));

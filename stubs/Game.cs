@@ -275,15 +275,19 @@ public sealed class OuroStoreRoom : MonoBehaviour
     private GameObject[] shelves, upgrades;
     private Sprite waypointSprite;
 
+    public bool ShelvesShown => shelves.All(s => s.activeInHierarchy);
+    public bool UpgradesShown => upgrades.All(u => u.activeInHierarchy);
+
+    /// <summary>As the prefab: shelves in place, upgrade pedestals hidden until the shop is set up.</summary>
     internal void Build()
     {
-        shelves = Children("Shelf", 2); upgrades = Children("UpgradePedestal", 3);
+        shelves = Children("Shelf", 2, true); upgrades = Children("UpgradePedestal", 3, false);
         waypointSprite = new Sprite { name = "ShopPing" };
     }
 
-    GameObject[] Children(string prefix, int count) => Enumerable.Range(0, count).Select(i =>
+    GameObject[] Children(string prefix, int count, bool active) => Enumerable.Range(0, count).Select(i =>
     {
-        var child = new GameObject(prefix + i); child.transform.SetParent(transform, false);
+        var child = new GameObject(prefix + i); child.SetActive(active); child.transform.SetParent(transform, false);
         return child;
     }).ToArray();
 

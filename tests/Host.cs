@@ -41,6 +41,15 @@ namespace Floppy.Tests
             return objective;
         }
 
+        protected static Color Led(string name)
+        {
+            var block = new MaterialPropertyBlock();
+            Station.GetComponentsInChildren<Renderer>(true).Single(r => r.name == name).GetPropertyBlock(block);
+            return block.GetColor("_BaseColor");
+        }
+
+        protected static float TrayZ => Station.transform.Find("Tray").localPosition.z;
+
         public void Dispose()
         {
             Chainloader.Unload();
