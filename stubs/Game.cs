@@ -174,6 +174,7 @@ public sealed class PlayerData
         return instance;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static void CollectInstance(UpgradeInstance instance, int source)
     {
         var info = GetUpgradeInfo(instance.Gear, instance.Upgrade);
@@ -481,10 +482,15 @@ namespace Pigeon.UI
         public static bool OpenAsUpgradeSelect;
         public static Action<UpgradeInstance> OnUpgradeSelected;
         public readonly List<UpgradeInstance> Listed = new();
+        bool refresh;
 
-        internal void Open()
+        internal void Open() { Listed.Clear(); refresh = true; }
+
+        /// <summary>The list is filled in the frame after opening, once the caller has chosen the window's mode.</summary>
+        void Update()
         {
-            Listed.Clear();
+            if (!refresh) return;
+            refresh = false;
             foreach (var info in PlayerData.Instance.collectedGear.Keys.SelectMany(id => PlayerData.Instance.Infos(id)))
                 foreach (var instance in info.Instances) AddUpgrade(instance);
         }
