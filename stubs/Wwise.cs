@@ -74,7 +74,7 @@ public static class AkUnitySoundEngine
 
     public static void StopPlayingID(uint in_playingID, int in_uTransitionDuration)
     {
-        var playing = Find(in_playingID);
+        var playing = Posted.FirstOrDefault(p => p.Id == in_playingID);
         if (playing != null) playing.Stopped = true;
     }
 

@@ -18,10 +18,15 @@ namespace Floppy.Tests
         public ExchangeTests()
         {
             objective = SpawnShop();
+            LookAtStation();
+        }
+
+        internal static void LookAtStation()
+        {
             Highlighter.Instance.SelectedTarget = Station; Highlighter.Instance.IsSelectedTargetInInteractRange = true;
         }
 
-        static void Select(UpgradeInstance module)
+        internal static void Select(UpgradeInstance module)
         {
             Interact.Press(); Engine.Frame(); Interact.Release();
             GameManager.Instance.GearWindow.Pick(module);
@@ -33,7 +38,7 @@ namespace Floppy.Tests
             PlayerInput.Controls.Menu.Cancel.Press(); Engine.Frame(); PlayerInput.Controls.Menu.Cancel.Release();
         }
 
-        static void Exchange(UpgradeInstance module, float seconds = 8)
+        internal static void Exchange(UpgradeInstance module, float seconds = 8)
         {
             Select(module);
             Interact.Press(); Engine.Run(.7F); Interact.Release();
