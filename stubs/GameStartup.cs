@@ -62,7 +62,7 @@ public static class GameStartup
         Add(Rifle, "Long Mag", Rarity.Rare, 25).Stackable = false;
         Add(Rifle, "Gold Finish", Rarity.Rare, 25).Skin = true;
         Add(Rifle, "Overclock", Rarity.Epic, 60);
-        Add(Character, "Thick Skin", Rarity.Rare, 25); Add(Character, "Grid Stealer", Rarity.Standard, 10);
+        Add(Character, "Thick Skin", Rarity.Rare, 25); Add(Character, "Light Step", Rarity.Rare, 25); Add(Character, "Grid Stealer", Rarity.Standard, 10);
         Add(Global.Instance, "Lucky Coin", Rarity.Rare, 25);
     }
 

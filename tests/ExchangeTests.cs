@@ -77,6 +77,14 @@ namespace Floppy.Tests
         }
 
         [Fact]
+        public void CharacterModulesComeBackOnTheGlobalGearOrTheCharacterOnly()
+        {
+            var input = GameStartup.Give(GameStartup.Character, "Thick Skin", true);
+            var drawn = Enumerable.Range(0, 30).Select(seed => ExchangeRules.Prepare(input, seed)).Select(o => o.Gear.Info.APIName + "/" + o.Upgrade.Name).Distinct().OrderBy(n => n);
+            Assert.Equal(new[] { "Character/Light Step", "Global/Lucky Coin" }, drawn);
+        }
+
+        [Fact]
         public void ThreeExchangesExhaustTheVisit()
         {
             for (int i = 0; i < 3; i++) Exchange(GameStartup.Give(GameStartup.Rifle, "Quick Bolt", true));
