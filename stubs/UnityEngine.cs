@@ -23,7 +23,6 @@ namespace UnityEngine
         static bool Alive(Object value) => value is not null && !value.destroyed;
         public static bool operator ==(Object a, Object b) => Alive(a) || Alive(b) ? ReferenceEquals(a, b) : true;
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object value) => Alive(value);
         public override bool Equals(object other) => other is Object value ? this == value : other == null && !Alive(this);
         public override int GetHashCode() => id;
 
@@ -402,7 +401,6 @@ namespace UnityEngine
     {
         public float x, y;
         public Vector2(float x, float y) { this.x = x; this.y = y; }
-        public override string ToString() => $"({x:F2}, {y:F2})";
     }
 
     public struct Vector3
@@ -716,7 +714,6 @@ namespace UnityEngine.UI
     public class Graphic : Behaviour
     {
         public bool raycastTarget { get; set; }
-        public Color color { get; set; } = Color.white;
         public RectTransform rectTransform => (RectTransform)transform;
     }
 

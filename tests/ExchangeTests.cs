@@ -57,6 +57,7 @@ namespace Floppy.Tests
             Highlighter.Instance.SelectedTarget = Station;
 
             Select(input);
+            int reapplied = GearUtil.Reapplied;
             Assert.Contains("Hot Barrel", Hint);
             Assert.Contains("Attempts: 3/3", Hint);
             Assert.Contains("[E] Exchange\n[Esc] Cancel\nHold [E] 0.65s: 25 Ouro", Hint.Replace("\r", ""));
@@ -70,6 +71,7 @@ namespace Floppy.Tests
             Assert.Same(GameStartup.Rifle, received.Gear);
             Assert.True(received.RemoveAfterMission);
             Assert.Equal(175, Currency);
+            Assert.Equal(reapplied + 1, GearUtil.Reapplied);
             Assert.Contains("Exchange before: input=" + input.InstanceID, Log);
             Assert.Contains("Exchange after: input=" + input.InstanceID, Log);
             Assert.Contains("Received: " + received.Upgrade.Name + ".", Log);
