@@ -16,7 +16,7 @@ using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
 using UnityEngine.UI;
 
-[Flags] public enum ModFlags { None = 0, ClientSide = 1 }
+[Flags] public enum ModFlags { ClientSide = 1 }
 
 [AttributeUsage(AttributeTargets.Class)]
 public sealed class MycoModAttribute : Attribute
@@ -250,7 +250,7 @@ public sealed class DropPod
     public bool IsLaunching { get; set; }
 }
 
-public class Mission { public string Name; }
+public class Mission { }
 public sealed class OuroMission : Mission { }
 public sealed class MissionData { public Mission Mission; }
 

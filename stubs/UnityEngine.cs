@@ -582,8 +582,6 @@ namespace UnityEngine
         public void SetFloat(string property, float value) => values[property] = value;
         public void SetTexture(string property, Texture2D value) => values[property] = value;
         public void EnableKeyword(string keyword) => values[keyword] = true;
-        public Color GetColor(string property) => values.TryGetValue(property, out var value) ? (Color)value : default;
-        public Texture2D GetTexture(string property) => values.GetValueOrDefault(property) as Texture2D;
     }
 
     public sealed class MaterialPropertyBlock
