@@ -73,7 +73,7 @@ namespace Horse.Floppy
 			if (shopHint == null)
 			{
 				var hint = new GameObject("Floppy_ShopHint"); hint.transform.SetParent(transform, false);
-				hint.transform.localPosition = Vector3.up * .90110904f;
+				hint.transform.localPosition = Vector3.up * ModelMetrics.EmitterHeight;
 				shopHint = hint.AddComponent<FloppyShopHint>(); shopHint.Owner = this;
 			}
 			if (tray == null)
@@ -113,7 +113,7 @@ namespace Horse.Floppy
 			// visit left it elsewhere.
 			tray.localPosition = Vector3.zero; carriage.localPosition = Vector3.zero;
 			if (typeof(OuroStoreRoom).GetField("waypointSprite", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)?.GetValue(owner) is Sprite sprite && Highlighter.Instance != null)
-				Highlighter.Instance.AddWaypointPing(owner.transform, sprite, new Color(.2f, .85f, .62f)).localPosition = owner.transform.InverseTransformPoint(position + Vector3.up * 1.1263863f);
+				Highlighter.Instance.AddWaypointPing(owner.transform, sprite, new Color(.2f, .85f, .62f)).localPosition = owner.transform.InverseTransformPoint(position + Vector3.up * ModelMetrics.WaypointHeight);
 			StartCoroutine(PowerOn());
 		}
 
@@ -143,7 +143,7 @@ namespace Horse.Floppy
 			if (powered)
 			{
 				Play("power_on"); yield return new WaitForSeconds(1.6f);
-				speaker.StartIdle(); yield return Slide(.76969725f);
+				speaker.StartIdle(); yield return Slide(ModelMetrics.TrayTravel);
 			}
 			busy = false;
 		}
@@ -191,13 +191,13 @@ namespace Horse.Floppy
 			{
 				if (CanFinish()) FloppyExchangeDiagnostics.LogState("cancelled", input, output);
 				Notice(CanFinish() ? error : "Exchange cancelled: the stage has ended.");
-				ClearPreview(); yield return Slide(.76969725f); busy = false; yield break;
+				ClearPreview(); yield return Slide(ModelMetrics.TrayTravel); busy = false; yield break;
 			}
 			FloppyExchangeDiagnostics.LogState("after", input, output);
 			// Attempts are only spent on a committed exchange; cancelled or failed ones leave the
 			// count unchanged.
 			visit.RecordSuccess();
-			ShowModule(output); Play("complete"); yield return Slide(.76969725f);
+			ShowModule(output); Play("complete"); yield return Slide(ModelMetrics.TrayTravel);
 			Notice("Received: " + output.Upgrade.GetInstanceName(output) + ".");
 			yield return new WaitForSeconds(1.8f);
 			ClearPreview();
@@ -230,7 +230,7 @@ namespace Horse.Floppy
 			var mesh = Global.Instance.UpgradeEngramMesh;
 			preview = new GameObject("Floppy_ModulePreview");
 			preview.transform.SetParent(socket, false);
-			preview.transform.localScale = Vector3.one * .5f;
+			preview.transform.localScale = Vector3.one * ModelMetrics.ModuleScale;
 			// Offsets the mesh by its own scaled bounds centre so the module sits centred in the
 			// socket.
 			preview.transform.localPosition = -mesh.bounds.center * preview.transform.localScale.x;
