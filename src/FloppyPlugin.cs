@@ -221,7 +221,7 @@ namespace Horse.Floppy
             data = default;
             if (Owner == null || !Owner.CanConfirmExchange) return false;
             // Exchanging needs a 0.65 second hold, and its cost comes from the selected module.
-            data.Duration = 0.65F; data.Cost = ExchangeRules.Cost(Owner.SelectedModule);
+            data.Duration = Owner.HoldToInteractDuration; data.Cost = ExchangeRules.Cost(Owner.SelectedModule);
             data.Action = PlayerInput.Controls.Player.Interact;
             data.UnlockLoop = (HoverInfo.WwiseEvent)Global.Instance.UnlockLoop;
             data.OnComplete = Confirm;
